@@ -155,7 +155,14 @@ namespace User.ActiveShifter
 
         public async void DoWithoutWaiting(Action<DevicePlugin> taskToPerform)
         {
-            await Task.Run(() => taskToPerform(this));
+            try
+            {
+                await Task.Run(() => taskToPerform(this));
+            }
+            catch (Exception exception)
+            {
+                SimHub.Logging.Current.Info($"TORROFEN: {exception.Message}");
+            }
         }
 
         private static int ConvertGearToInt(string gear)
@@ -316,22 +323,25 @@ namespace User.ActiveShifter
 
         private void UpdateTelemetryGraph(double speed, double revolutions, double clutch, int gear)
         {
-            double x = _plotPointIndex++;
-
-            this._speedSeries.Points.Add(new DataPoint(x, speed));
-            this._revolutionsSeries.Points.Add(new DataPoint(x, revolutions));
-            this._clutchSeries.Points.Add(new DataPoint(x, clutch));
-            this._gearSeries.Points.Add(new DataPoint(x, gear));
-
-            if (this._speedSeries.Points.Count > MaxPlotPoints)
+            lock (this.TelemetryGraphModel.SyncRoot)
             {
-                this._speedSeries.Points.RemoveAt(0);
-                this._revolutionsSeries.Points.RemoveAt(0);
-                this._clutchSeries.Points.RemoveAt(0);
-                this._gearSeries.Points.RemoveAt(0);
-            }
+                double x = _plotPointIndex++;
 
-            RedrawGraph();
+                this._speedSeries.Points.Add(new DataPoint(x, speed));
+                this._revolutionsSeries.Points.Add(new DataPoint(x, revolutions));
+                this._clutchSeries.Points.Add(new DataPoint(x, clutch));
+                this._gearSeries.Points.Add(new DataPoint(x, gear));
+
+                if (this._speedSeries.Points.Count > MaxPlotPoints)
+                {
+                    this._speedSeries.Points.RemoveAt(0);
+                    this._revolutionsSeries.Points.RemoveAt(0);
+                    this._clutchSeries.Points.RemoveAt(0);
+                    this._gearSeries.Points.RemoveAt(0);
+                }
+
+                RedrawGraph();
+            }
         }
 
         /// <summary>

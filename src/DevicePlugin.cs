@@ -207,11 +207,18 @@ namespace User.ActiveShifter
 
         /// <summary>
         /// The caller returns once the task is queued. Each action receives this plugin as its
-        /// argument.
+        /// argument. An action that fails is logged, as nothing waits for it.
         /// </summary>
         public async void DoWithoutWaiting(Action<DevicePlugin> taskToPerform)
         {
-            await Task.Run(() => taskToPerform(this));
+            try
+            {
+                await Task.Run(() => taskToPerform(this));
+            }
+            catch (Exception exception)
+            {
+                SimHub.Logging.Current.Info($"TORROFEN: {exception.Message}");
+            }
         }
 
         /// <summary>
@@ -428,21 +435,25 @@ namespace User.ActiveShifter
         /// </summary>
         private void UpdateTelemetryGraph(double speed, double revolutions, double clutch, int gear)
         {
-            var plotPointIndex = (double)_plotPointIndex++;
-            _speedSeries.Points.Add(new DataPoint(plotPointIndex, speed));
-            _revolutionsSeries.Points.Add(new DataPoint(plotPointIndex, revolutions));
-            _clutchSeries.Points.Add(new DataPoint(plotPointIndex, clutch));
-            _gearSeries.Points.Add(new DataPoint(plotPointIndex, gear));
-
-            if (_speedSeries.Points.Count > MaxPlotPoints)
+            // The tasks of overlapping frames and the view's rendering take turns on the model.
+            lock (TelemetryGraphModel.SyncRoot)
             {
-                _speedSeries.Points.RemoveAt(0);
-                _revolutionsSeries.Points.RemoveAt(0);
-                _clutchSeries.Points.RemoveAt(0);
-                _gearSeries.Points.RemoveAt(0);
-            }
+                var plotPointIndex = (double)_plotPointIndex++;
+                _speedSeries.Points.Add(new DataPoint(plotPointIndex, speed));
+                _revolutionsSeries.Points.Add(new DataPoint(plotPointIndex, revolutions));
+                _clutchSeries.Points.Add(new DataPoint(plotPointIndex, clutch));
+                _gearSeries.Points.Add(new DataPoint(plotPointIndex, gear));
 
-            RedrawGraph();
+                if (_speedSeries.Points.Count > MaxPlotPoints)
+                {
+                    _speedSeries.Points.RemoveAt(0);
+                    _revolutionsSeries.Points.RemoveAt(0);
+                    _clutchSeries.Points.RemoveAt(0);
+                    _gearSeries.Points.RemoveAt(0);
+                }
+
+                RedrawGraph();
+            }
         }
 
         private void UpdateTelemetryGraphThresholds(DeviceSettings settings)

@@ -11,5 +11,5 @@ dir=$(mktemp -d)
 export SHIFTER_DEVICE="$dir/shifter" SHIFTER_PORT="ttyACM$n"
 socat "pty,raw,echo=0,link=/dev/$SHIFTER_PORT" "pty,raw,echo=0,link=$SHIFTER_DEVICE" &
 trap 'kill $! 2>/dev/null; rm -rf "$dir" "/dev/$SHIFTER_PORT"' EXIT
-while [ ! -e "/dev/$SHIFTER_PORT" ] || [ ! -e "$SHIFTER_DEVICE" ]; do sleep 0.1; done
+while [ ! -e "/dev/$SHIFTER_PORT" ] || [ ! -e "$SHIFTER_DEVICE" ]; do kill -0 $!; sleep 0.1; done
 unshare -m sh -c 'mount -t tmpfs tty /sys/class/tty && mkdir -p "/sys/class/tty/$SHIFTER_PORT/device/tty" && exec "$@"' sh "$@"

@@ -155,15 +155,21 @@ namespace User.ActiveShifter.Tests
         [Fact]
         public void ChartKeepsTheLast200Samples()
         {
-            Start().Settings.IsEnabled = true;
+            _shifter.Answers = false;
+            Start(settingsSent: null).Settings.IsEnabled = true;
 
-            for (int i = 0; i < 210; i++)
+            // Like the host's data thread, this one has no synchronisation context, and the frames
+            // come in faster than their chart tasks finish, so the tasks overlap.
+            SynchronizationContext.SetSynchronizationContext(null);
+            for (int i = 0; i < 50000; i++)
             {
-                Chart(Frame("2"));
+                var frame = Frame("2");
+                _plugin.DataUpdate(_pluginManager, ref frame);
             }
 
-            Assert.All(_plugin.TelemetryGraphModel.Series.OfType<LineSeries>(), series => Assert.Equal(200, series.Points.Count));
-            Assert.Equal(11, Series("Speed Kph").Points.First().X);
+            Eventually(() => { lock (_plugin.TelemetryGraphModel.SyncRoot) return Series("Gear").Points.Last().X == 50000; });
+            Assert.All(_plugin.TelemetryGraphModel.Series.OfType<LineSeries>(), series =>
+                Assert.Equal(Enumerable.Range(49801, 200).Select(x => (double)x), series.Points.Select(point => point.X)));
         }
 
         [Fact]
@@ -172,6 +178,10 @@ namespace User.ActiveShifter.Tests
             _shifter.Answers = false;
             Start(settingsSent: null).Settings.IsEnabled = true;
 
+            // A failing task, on a thread with no synchronisation context as the host's, must not
+            // take the process down.
+            SynchronizationContext.SetSynchronizationContext(null);
+            _plugin.DoWithoutWaiting(_ => throw new InvalidOperationException("lost"));
             Chart(Frame("4"));
             _plugin.Settings.SpringStrength = 500;
 
