@@ -54,8 +54,8 @@ namespace User.ActiveShifter
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
             {
                 string assemblyName = new System.Reflection.AssemblyName(args.Name).Name + ".dll";
-                string pluginPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string assemblyPath = System.IO.Path.Combine(pluginPath, "User.ActiveShifter", assemblyName);
+                string pluginDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string assemblyPath = System.IO.Path.Combine(pluginDirectory, "User.ActiveShifter", assemblyName);
 
                 if (System.IO.File.Exists(assemblyPath))
                 {

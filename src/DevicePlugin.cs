@@ -77,10 +77,10 @@ namespace User.ActiveShifter
                 // to the single file of that name in the subfolder, e.g. a request for OxyPlot
                 // becomes OxyPlot.dll.
                 string assemblyName = new AssemblyName(args.Name).Name + ".dll";
-                string workingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                // Looks in a "User.ActiveShifter" folder beside the folder that holds this
+                string pluginDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                // Looks in a "User.ActiveShifter" folder inside the folder that holds this
                 // plugin's own assembly.
-                string assemblyPath = Path.Combine(workingDirectory, "User.ActiveShifter", assemblyName);
+                string assemblyPath = Path.Combine(pluginDirectory, "User.ActiveShifter", assemblyName);
 
                 if (File.Exists(assemblyPath))
                 {
