@@ -213,9 +213,9 @@ namespace User.ActiveShifter
 
         private void InitialiseTelemetryGraph()
         {
-            var speedColor = OxyColor.Parse("#119eda");
+            var rpmColor = OxyColor.Parse("#119eda");
             var clutchColor = OxyColor.Parse("#e04c2c");
-            var rpmColor = OxyColor.Parse("#007336");
+            var speedColor = OxyColor.Parse("#007336");
             var gearColor = OxyColor.Parse("#fdb53a");
             var axisTextColor = OxyColor.Parse("#333333");
             var axisGridColor = OxyColor.Parse("#CCCCCC");
@@ -236,10 +236,10 @@ namespace User.ActiveShifter
                 Position = AxisPosition.Right,
                 Key = "S",
                 Title = "Speed (km/h)",
-                TitleColor = rpmColor,
-                TextColor = rpmColor,
+                TitleColor = speedColor,
+                TextColor = speedColor,
                 MajorGridlineStyle = LineStyle.None,
-                TicklineColor = rpmColor,
+                TicklineColor = speedColor,
                 Minimum = 0,
                 Maximum = 300,
                 IsPanEnabled = false,
@@ -252,10 +252,10 @@ namespace User.ActiveShifter
                 PositionTier = 1,
                 Key = "R",
                 Title = "RPM",
-                TitleColor = speedColor,
-                TextColor = speedColor,
+                TitleColor = rpmColor,
+                TextColor = rpmColor,
                 MajorGridlineStyle = LineStyle.None,
-                TicklineColor = speedColor,
+                TicklineColor = rpmColor,
                 Minimum = 0,
                 Maximum = 20000,
                 IsPanEnabled = false,
@@ -304,8 +304,8 @@ namespace User.ActiveShifter
                 IsZoomEnabled = false,
             });
 
-            this._speedSeries = AddTelemetryLine("Speed Kph", rpmColor, "S");
-            this._revolutionsSeries = AddTelemetryLine("RPM", speedColor, "R");
+            this._speedSeries = AddTelemetryLine("Speed Kph", speedColor, "S");
+            this._revolutionsSeries = AddTelemetryLine("RPM", rpmColor, "R");
             this._clutchSeries = AddTelemetryLine("Clutch %", clutchColor, "C");
             this._clutchBitingPointAnnotation = AddThresholdLine(clutchColor, "C");
             this._gearSeries = AddTelemetryLine("Gear", gearColor, "G");
