@@ -438,7 +438,7 @@ namespace User.ActiveShifter
             // The tasks of overlapping frames and the view's rendering take turns on the model.
             lock (TelemetryGraphModel.SyncRoot)
             {
-                var plotPointIndex = (double)_plotPointIndex++;
+                double plotPointIndex = _plotPointIndex++;
                 _speedSeries.Points.Add(new DataPoint(plotPointIndex, speed));
                 _revolutionsSeries.Points.Add(new DataPoint(plotPointIndex, revolutions));
                 _clutchSeries.Points.Add(new DataPoint(plotPointIndex, clutch));
