@@ -65,7 +65,7 @@ namespace User.ActiveShifter
                 return null;
             };
 
-            SimHub.Logging.Current.Info($"TORROFEN: Initialising...");
+            SimHub.Logging.Current.Info("TORROFEN: Initialising...");
 
             // Load settings
             Settings = this.ReadCommonSettings("GeneralSettings", () => new DeviceSettings());
@@ -115,10 +115,6 @@ namespace User.ActiveShifter
 
         public void DataUpdate(PluginManager pluginManager, ref GameData data)
         {
-            short gear;
-            short gearNew;
-            bool hasData = short.TryParse(data.OldData?.Gear, out gear) && short.TryParse(data.NewData?.Gear, out gearNew);
-
             var telemetrySnapshot = new TelemetrySnapshot()
             {
                 Speed = data.NewData?.SpeedKmh,

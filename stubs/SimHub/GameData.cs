@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host SDK's game data (the host program is not rebuilt): the game's state and the
- * previous and current frame of status data, with the fields the plugin reads.
+ * current frame of status data, with the fields the plugin reads.
  */
 namespace GameReaderCommon
 {
@@ -11,8 +11,6 @@ namespace GameReaderCommon
         public bool GameInMenu { get; set; }
 
         public bool GameReplay { get; set; }
-
-        public StatusData OldData { get; set; }
 
         public StatusData NewData { get; set; }
     }
